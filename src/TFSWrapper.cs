@@ -13,7 +13,7 @@ namespace jp.co.fentefen.slp
     ]
     public interface ITFSWrapper
     {
-        string EnumProjects(string arg);
+        string EnumProjects(string address);
         string EnumWorkItemTypes(string projectName);
         string EnumFields(string projectName, string workItemTypeName);
         string AddWorkItem(string projectName, string workItemTypeName, string title, string description, string attachFileName);
@@ -26,14 +26,14 @@ namespace jp.co.fentefen.slp
     {
         private string connectionUri { get; set; }
 
-        public string EnumProjects(string arg)
+        public string EnumProjects(string address)
         {
             string retVal = "";
             try
             {
                 // The address is stored before sign-in, so a failed connection still leaves it as
                 // the address the other methods will use.
-                Uri tfsUri = new Uri(arg);
+                Uri tfsUri = new Uri(address);
                 connectionUri = tfsUri.AbsoluteUri;
                 // Only this method offers interactive sign-in. The other methods pass no
                 // credentials provider, so EnumProjects must run first on the same instance.
