@@ -209,8 +209,7 @@ namespace jp.co.fentefen.slp
                                 // path to a file the client can read.
                                 if (attachFileName != null && attachFileName.Length > 0)
                                 {
-                                    Microsoft.TeamFoundation.WorkItemTracking.Client.Attachment attachFile = new Attachment(attachFileName);
-                                    workItem.Attachments.Add(attachFile);
+                                    workItem.Attachments.Add(new Attachment(attachFileName));
                                 }
                                 // Save sends the item to the server. Field rule failures or a
                                 // missing attachment file throw here and come back as code 3.
